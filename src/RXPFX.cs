@@ -32,7 +32,8 @@ namespace Jalsano.DigitalSignature
         {
             //Create the Certificate
             string alias = string.Empty;
-            Pkcs12Store pk12 = new Pkcs12Store(new FileStream(Path, FileMode.Open, FileAccess.Read), Password.ToCharArray());
+            Pkcs12Store pk12 = new Pkcs12StoreBuilder().Build();
+            pk12.Load(new FileStream(Path, FileMode.Open, FileAccess.Read), Password.ToCharArray());
 
             System.Collections.IEnumerator list = pk12.Aliases.GetEnumerator();
             while (list.MoveNext())
@@ -57,7 +58,7 @@ namespace Jalsano.DigitalSignature
         /// </summary>
         public override void ApplySignature(RXPDF CurPdf, Position  CurPos, int PosIndex)
         {
-                pdfAppearance.SetCrypto(akp, chain, null, PdfSignatureAppearance.WINCER_SIGNED);
+                pdfAppearance.SetCrypto(akp, chain, null, PdfSignatureAppearance.WincerSigned);
 
         }
     }

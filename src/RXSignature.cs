@@ -7,6 +7,7 @@ using iTextSharp.text;
 using Org.BouncyCastle.Crypto;
 using System.Windows.Forms;
 using System.IO;
+using System.util;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using X509Certificate2 = System.Security.Cryptography.X509Certificates.X509Certificate2;
@@ -87,6 +88,7 @@ namespace Jalsano.DigitalSignature
                 for (int i = 0; i < CurPdf.ListOfPosition.Count; i++)
                 {
                     Position CurPos = CurPdf.ListOfPosition[i];
+                    FileStream tempFile = null;
                     try
                     {
                         if (i == 0)
@@ -114,13 +116,14 @@ namespace Jalsano.DigitalSignature
                             }
                         }
 
+                        tempFile = new FileStream(TempFolder + CurPdf.OutFileName + (i) + ".pdf", FileMode.Create, FileAccess.Write);
                         if (pdfReader.AcroFields.GetSignatureNames().Count == 0)
                         {
-                            pdfStamper = PdfStamper.CreateSignature(pdfReader, new FileStream(TempFolder + CurPdf.OutFileName + (i) + ".pdf", FileMode.Create, FileAccess.Write), '\0', null);
+                            pdfStamper = PdfStamper.CreateSignature(pdfReader, tempFile, '\0', null);
                         }
                         else
                         {
-                            pdfStamper = PdfStamper.CreateSignature(pdfReader, new FileStream(TempFolder + CurPdf.OutFileName + (i) + ".pdf", FileMode.Create, FileAccess.Write), '\0', null, true);
+                            pdfStamper = PdfStamper.CreateSignature(pdfReader, tempFile, '\0', null, true);
                         }
 
                         pdfAppearance = pdfStamper.SignatureAppearance;
@@ -170,7 +173,10 @@ namespace Jalsano.DigitalSignature
                         {
 
                         }
-                        pdfReader.Close();
+                        if (pdfReader != null)
+                            pdfReader.Close();
+                        if (tempFile != null)
+                            tempFile.Close();
                     }
                 }
                 if (CurPdf.ListOfPosition.Count > 0)
@@ -182,7 +188,7 @@ namespace Jalsano.DigitalSignature
 
         public void AlignSignature(int HeightOfSignature)
         {
-            var a = PdfPKCS7.GetSubjectFields(chain[0]);
+            var a = PdfPkcs7.GetSubjectFields(chain[0]);
             string nm = a.GetField("CN");
             string isby = GetSpecificName(chain[0].IssuerDN.ToString(), "O=");
 
@@ -277,9 +283,9 @@ namespace Jalsano.DigitalSignature
             pdfAppearance.SetCrypto(null, chain, null, null);
             pdfAppearance.Acro6Layers = true;
 
-            PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
+            PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
             dic.Date = new PdfDate(pdfAppearance.SignDate);
-            dic.Name = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
+            dic.Name = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN");
             if (pdfAppearance.Reason != null)
                 dic.Reason = pdfAppearance.Reason;
             if (pdfAppearance.Location != null)
@@ -288,8 +294,8 @@ namespace Jalsano.DigitalSignature
 
             int csize = 4000;
 
-            Dictionary<PdfName, int> exc = new Dictionary<PdfName, int>();
-            exc.Add(PdfName.CONTENTS, csize * 2 + 2);
+            NullValueDictionary<PdfName, int> exc = new NullValueDictionary<PdfName, int>();
+            exc.Add(PdfName.Contents, csize * 2 + 2);
 
             //Write the signing details
             AlignSignature(CurPos.Height);
@@ -308,7 +314,7 @@ namespace Jalsano.DigitalSignature
 
             PdfDictionary dic2 = new PdfDictionary();
             Array.Copy(pk, 0, outc, 0, pk.Length);
-            dic2.Put(PdfName.CONTENTS, new PdfString(outc).SetHexWriting(true));
+            dic2.Put(PdfName.Contents, new PdfString(outc).SetHexWriting(true));
             pdfAppearance.Close(dic2);
         }
 
@@ -342,7 +348,7 @@ namespace Jalsano.DigitalSignature
 
         public System.Data.DataTable LoadCertificates()
         {
-            var store = new System.Security.Cryptography.X509Certificates.X509Store("MY");
+            var store = new System.Security.Cryptography.X509Certificates.X509Store("My");
             store.Open(OpenFlags.OpenExistingOnly);
             var MyCert = new System.Data.DataTable("Certificates");
             try
