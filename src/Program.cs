@@ -15,7 +15,7 @@ options: -at <place>:<width>x<height>   one signature position; repeat for more;
                                         <place> is a ContentAlignment name (BottomRight, TopLeft, ...)
                                         or <left>,<bottom>
          -reason <text>  -location <text>
-         -theme <Jalsano|BigName|Default>
+         -theme <a RXSignature.ThemeTypes name>
          -owner <owner password of protected inputs>";
 
         public static int Main(string[] args)
