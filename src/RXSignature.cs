@@ -275,6 +275,8 @@ namespace Jalsano.DigitalSignature
         public override void ApplySignature(RXPDF CurPdf, Position CurPos, int PosIndex)
         {
             X509Certificate2 cert = GetCertificate();
+            if (cert == null)
+                throw new Exception("No certificate for " + SignatureName + " issued by " + IssuerName);
 
             //Create a chain
             X509CertificateParser o = new X509CertificateParser();
@@ -283,7 +285,7 @@ namespace Jalsano.DigitalSignature
             pdfAppearance.SetCrypto(null, chain, null, null);
             pdfAppearance.Acro6Layers = true;
 
-            PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
+            PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Detached);
             dic.Date = new PdfDate(pdfAppearance.SignDate);
             dic.Name = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN");
             if (pdfAppearance.Reason != null)
@@ -302,14 +304,13 @@ namespace Jalsano.DigitalSignature
             pdfAppearance.PreClose(exc);
             //Create signature
             
-            HashAlgorithm sha = new SHA1CryptoServiceProvider();
+            MemoryStream range = new MemoryStream();
             Stream s = pdfAppearance.RangeStream;
             int read = 0;
             byte[] buff = new byte[8192];
             while ((read = s.Read(buff, 0, 8192)) > 0)
-                sha.TransformBlock(buff, 0, read, buff, 0);
-            sha.TransformFinalBlock(buff, 0, 0);
-            byte[] pk = SignMsg(sha.Hash, cert, false);
+                range.Write(buff, 0, read);
+            byte[] pk = SignMsg(range.ToArray(), cert, true);
             byte[] outc = new byte[csize];
 
             PdfDictionary dic2 = new PdfDictionary();
@@ -342,6 +343,7 @@ namespace Jalsano.DigitalSignature
             SignedCms signedCms = new SignedCms(contentInfo, detached);
             CmsSigner cmsSigner = new CmsSigner(signerCert);
             cmsSigner.IncludeOption = X509IncludeOption.EndCertOnly;
+            cmsSigner.DigestAlgorithm = new Oid("2.16.840.1.101.3.4.2.1"); // SHA-256
             signedCms.ComputeSignature(cmsSigner, false);
             return signedCms.Encode();
         }
@@ -380,6 +382,7 @@ namespace Jalsano.DigitalSignature
             }
             finally
             {
+                store.Close();
                 MyCert.Dispose();
             }
         }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
+using iTextSharp.text.pdf;
 using Xunit;
 
 namespace Security.Tests
@@ -27,6 +28,7 @@ namespace Security.Tests
             string output = Path.Combine(dir, "out.pdf");
             Assert.Contains("\tJane Signer\t", SigningTests.Run(0, "store", "Jane Signer", "Test Authority", "-at", "MiddleCenter:150x80", SigningTests.MakePdf(dir, "in.pdf", null), output));
             Assert.Equal(1, SigningTests.AssertSignaturesVerify(output));
+            Assert.Equal("SHA256", new PdfReader(output).AcroFields.VerifySignature("Signature1").GetHashAlgorithm());
         }
 
         [Fact]
