@@ -188,8 +188,8 @@ namespace Jalsano.DigitalSignature
 
         public void AlignSignature(int HeightOfSignature)
         {
-            var a = PdfPkcs7.GetSubjectFields(chain[0]);
-            string nm = a.GetField("CN");
+            var subjectFields = PdfPkcs7.GetSubjectFields(chain[0]);
+            string nm = subjectFields.GetField("CN");
             string isby = GetSpecificName(chain[0].IssuerDN.ToString(), "O=");
 
             if (ThemeType == ThemeTypes.Jalsano)
@@ -213,7 +213,7 @@ namespace Jalsano.DigitalSignature
                 tp.SetTextMatrix(1, 1);
 
 
-                Top = WriteLine(tp, Top, "Email     : ", a.GetField("E"));
+                Top = WriteLine(tp, Top, "Email     : ", subjectFields.GetField("E"));
                 Top = WriteLine(tp, Top, "Issued by : ", isby);
                 Top = WriteLine(tp, Top, "Reason    : ", Reason);
                 Top = WriteLine(tp, Top, "Location  : ", Location);
@@ -279,8 +279,8 @@ namespace Jalsano.DigitalSignature
                 throw new Exception("No certificate for " + SignatureName + " issued by " + IssuerName);
 
             //Create a chain
-            X509CertificateParser o = new X509CertificateParser();
-            chain = new X509Certificate[] { o.ReadCertificate(cert.RawData) };
+            X509CertificateParser certificateParser = new X509CertificateParser();
+            chain = new X509Certificate[] { certificateParser.ReadCertificate(cert.RawData) };
 
             pdfAppearance.SetCrypto(null, chain, null, null);
             pdfAppearance.Acro6Layers = true;

@@ -4,11 +4,11 @@ namespace Jalsano.DigitalSignature
     {
 
         #region member variables and properties
-        private string pDFPath = string.Empty;
+        private string pdfPath = string.Empty;
         public string PDFPath
         {
-            get { return pDFPath; }
-            set { pDFPath = value; }
+            get { return pdfPath; }
+            set { pdfPath = value; }
         }
 
         private string controlNo = string.Empty;
