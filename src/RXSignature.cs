@@ -78,7 +78,7 @@ namespace Jalsano.DigitalSignature
             Directory.CreateDirectory(TempFolder);
             ListOfSigned.Clear();
 
-            for (int j = 0; j < RXSignature.ListOfPDF.Count; j++)
+            for (int j = 0; j < ListOfPDF.Count; j++)
             {
                 RXPDF CurPdf = ListOfPDF[j];
                 SignedLog CurLog = new SignedLog();
@@ -116,7 +116,7 @@ namespace Jalsano.DigitalSignature
                             }
                         }
 
-                        tempFile = new FileStream(TempFolder + CurPdf.OutFileName + (i) + ".pdf", FileMode.Create, FileAccess.Write);
+                        tempFile = new FileStream(TempFolder + CurPdf.OutFileName + i + ".pdf", FileMode.Create, FileAccess.Write);
                         if (pdfReader.AcroFields.GetSignatureNames().Count == 0)
                         {
                             pdfStamper = PdfStamper.CreateSignature(pdfReader, tempFile, '\0', null);
@@ -201,12 +201,12 @@ namespace Jalsano.DigitalSignature
                 Font font = FontFactory.GetFont("Helvetica", Font_Size, Font.NORMAL);
                 pdfAppearance.Layer2Font = font;
                 pdfAppearance.Acro6Layers = true;
-                iTextSharp.text.pdf.PdfTemplate tp = pdfStamper.SignatureAppearance.GetLayer(2);
+                PdfTemplate tp = pdfStamper.SignatureAppearance.GetLayer(2);
                 tp.BeginText();
                 BaseFont bfo = BaseFont.CreateFont(BaseFont.TIMES_ROMAN, BaseFont.CP1252, BaseFont.NOT_EMBEDDED);
                 tp.SetFontAndSize(bfo, 12);
                 tp.SetTextMatrix(1, 1);
-                tp.ShowTextAligned(0, nm, 0, Top, 0);
+                tp.ShowTextAligned(PdfContentByte.ALIGN_LEFT, nm, 0, Top, 0);
 
                 BaseFont companyFont = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1252, BaseFont.NOT_EMBEDDED);
                 tp.SetFontAndSize(companyFont, Font_Size);
@@ -227,13 +227,13 @@ namespace Jalsano.DigitalSignature
 
         }
 
-        private float WriteLine(iTextSharp.text.pdf.PdfTemplate template, float TopLocation, string Head, string value)
+        private float WriteLine(PdfTemplate template, float TopLocation, string Head, string value)
         {
-            if ((value != null && value.Trim().Length > 0))
+            if (value != null && value.Trim().Length > 0)
             {
                 float lineHeight = 10;
                 TopLocation = TopLocation - lineHeight;
-                template.ShowTextAligned(0, Head + value, 0, TopLocation, 0);
+                template.ShowTextAligned(PdfContentByte.ALIGN_LEFT, Head + value, 0, TopLocation, 0);
             }
             return TopLocation;
         }
